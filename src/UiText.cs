@@ -132,6 +132,11 @@ namespace Peldevik.RfidProgrammer
             { "Source", new[] { "Source", "Quelle" } },
             { "Recommandé", new[] { "Recommended", "Empfohlen" } },
             { "Notes", new[] { "Notes", "Notizen" } },
+            // Zebra printer service.
+            { "Réponse d’identification inattendue de l’imprimante : {0}", new[] { "Unexpected identification answer from the printer: {0}", "Unerwartete Identifikationsantwort des Druckers: {0}" } },
+            { "L’imprimante a fermé la connexion.", new[] { "The printer closed the connection.", "Der Drucker hat die Verbindung geschlossen." } },
+            { "L’imprimante {0}:{1} n’a pas répondu dans les {2} secondes.", new[] { "The printer {0}:{1} did not answer within {2} seconds.", "Der Drucker {0}:{1} hat nicht innerhalb von {2} Sekunden geantwortet." } },
+            { "Communication impossible avec l’imprimante {0}:{1} : {2}", new[] { "Cannot communicate with the printer {0}:{1}: {2}", "Keine Kommunikation mit dem Drucker {0}:{1} möglich: {2}" } },
             // Update check.
             { "Une nouvelle version du logiciel est disponible. Voulez-vous télécharger le MSI maintenant ?", new[] { "A new version of the software is available. Do you want to download the MSI now?", "Eine neue Version der Software ist verfügbar. Möchten Sie das MSI jetzt herunterladen?" } },
             { "Mise à jour disponible", new[] { "Update available", "Update verfügbar" } },
