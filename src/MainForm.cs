@@ -783,6 +783,8 @@ namespace Peldevik.RfidProgrammer
                 SetConnected(true);
                 _readerInfo.Text = UiText.F("{0} • Firmware {1} • Puissance {2} dBm • Adresse 0x{3:X2}", selected, info.Firmware, info.PowerDbm, info.Address);
                 Log(UiText.F("Connexion établie sur {0} — firmware {1}, puissance {2} dBm.", selected, info.Firmware, info.PowerDbm));
+                // ScanAsync returns at once while busy, so the connection's busy state ends first.
+                SetBusy(false, null);
                 await ScanAsync(false);
             }
             catch (Exception ex)

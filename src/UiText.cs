@@ -132,6 +132,13 @@ namespace Peldevik.RfidProgrammer
             { "Source", new[] { "Source", "Quelle" } },
             { "Recommandé", new[] { "Recommended", "Empfohlen" } },
             { "Notes", new[] { "Notes", "Notizen" } },
+            // USB reader service.
+            { "Aucun lecteur ne répond sur {0}.", new[] { "No reader answers on {0}.", "Kein Lesegerät antwortet an {0}." } },
+            { "Le lecteur ne répond pas.", new[] { "The reader does not answer.", "Das Lesegerät antwortet nicht." } },
+            { "Réponse invalide du lecteur.", new[] { "Invalid response from the reader.", "Ungültige Antwort des Lesegeräts." } },
+            { "Échec de la lecture des informations du lecteur (statut 0x{0:X2}).", new[] { "Reading the reader information failed (status 0x{0:X2}).", "Lesen der Lesegerät-Informationen fehlgeschlagen (Status 0x{0:X2})." } },
+            { "Échec de l’inventaire (statut 0x{0:X2}).", new[] { "Inventory failed (status 0x{0:X2}).", "Inventur fehlgeschlagen (Status 0x{0:X2})." } },
+            { "Échec de l’écriture de l’EPC (statut 0x{0:X2}).", new[] { "Writing the EPC failed (status 0x{0:X2}).", "Schreiben des EPC fehlgeschlagen (Status 0x{0:X2})." } },
             // Zebra printer service.
             { "Réponse d’identification inattendue de l’imprimante : {0}", new[] { "Unexpected identification answer from the printer: {0}", "Unerwartete Identifikationsantwort des Druckers: {0}" } },
             { "L’imprimante a fermé la connexion.", new[] { "The printer closed the connection.", "Der Drucker hat die Verbindung geschlossen." } },
