@@ -41,9 +41,9 @@ namespace Peldevik.RfidProgrammer
                 _grid.RowHeadersVisible = false;
                 _grid.MultiSelect = false;
                 _grid.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
-                _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
+                _grid.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.AllCells;
                 _grid.BackgroundColor = UiTheme.LogBackground;
-                _grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = UiTheme.LogBackground, ForeColor = UiTheme.Ink, SelectionBackColor = Color.FromArgb(91, 72, 36), SelectionForeColor = Color.White };
+                _grid.DefaultCellStyle = new DataGridViewCellStyle { BackColor = UiTheme.LogBackground, ForeColor = UiTheme.Ink, SelectionBackColor = Color.FromArgb(91, 72, 36), SelectionForeColor = Color.White, Font = new Font("Consolas", 9F) };
                 foreach (var header in new[] { "Numéro", "EPC", "Statut", "Source", "Recommandé", "Notes" })
                     _grid.Columns.Add(header, UiText.T(header));
                 foreach (var entry in entries)

@@ -583,6 +583,8 @@ namespace Peldevik.RfidProgrammer
                 var item = entry.Key as ToolStripItem;
                 if (item != null) item.Text = value;
             }
+            // Mono repaints a column header only when the grid is invalidated, not when its text changes.
+            _grid.Invalidate();
             _connectButton.Text = UiText.T(_reader.IsConnected ? "Déconnecter" : "Connecter");
             _continuousButton.Text = UiText.T(_continuous ? "Arrêter la lecture" : "Lecture continue");
             _readerInfo.Text = _connectedInfo == null

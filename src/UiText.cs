@@ -38,7 +38,7 @@ namespace Peldevik.RfidProgrammer
             { "Choisir dans le catalogue", new[] { "Choose from the catalog", "Aus dem Katalog wählen" } },
             { "Mot de passe d’accès", new[] { "Access password", "Zugangspasswort" } },
             { "Afficher", new[] { "Show", "Anzeigen" } },
-            { "Copier l’EPC lu", new[] { "Copy the read EPC", "Gelesenen EPC kopieren" } },
+            { "Copier l’EPC lu", new[] { "Copy the read EPC", "EPC übernehmen" } },
             { "Écrire et vérifier", new[] { "Write and verify", "Schreiben und prüfen" } },
             { "SÉCURITÉ CHRONELEC  Seuls un EPC du catalogue ou un EPC validé par le codec intégré peuvent être écrits.", new[] { "CHRONELEC SAFETY  Only a catalog EPC or an EPC validated by the built-in codec can be written.", "CHRONELEC-SICHERHEIT  Nur ein Katalog-EPC oder ein vom integrierten Codec bestätigter EPC kann geschrieben werden." } },
             { "Journal de test", new[] { "Test log", "Testprotokoll" } },
