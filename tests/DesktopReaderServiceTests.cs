@@ -2,7 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using Peldevik.RfidProgrammer.Services;
 using Xunit;
 
@@ -100,6 +104,99 @@ namespace Peldevik.RfidProgrammer.Tests
 
             Assert.Throws<TimeoutException>(() => _reader.Connect(silent));
             Assert.False(_reader.IsConnected);
+        }
+
+        [Fact]
+        public void MainWindowConnectsReadsCopiesAndClears()
+        {
+            using (var form = new MainForm(false))
+            {
+                form.Show();
+                var ports = Field<ComboBox>(form, "_ports");
+                ports.Items.Add(_port);
+                ports.SelectedItem = _port;
+                Run(form, "ConnectAsync");
+
+                Assert.Equal(_port + " • Firmware 2.5 • Puissance 30 dBm • Adresse 0x01", Field<Label>(form, "_readerInfo").Text);
+                Assert.Equal("●  CONNECTÉ", Field<Label>(form, "_statusBadge").Text);
+                // The scan that follows the connection has listed the tag.
+                var grid = Field<DataGridView>(form, "_grid");
+                DataGridViewRow row = Assert.Single(grid.Rows.Cast<DataGridViewRow>());
+                Assert.Equal(new object[] { Epc, "3000", Tid, 1 }, new[] { row.Cells["EPC"].Value, row.Cells["PC"].Value, row.Cells["TID"].Value, row.Cells["Reads"].Value });
+                Assert.Equal(Epc, Field<TextBox>(form, "_currentEpc").Text);
+
+                Run(form, "CopyGrid", true);
+                Assert.StartsWith("EPC\tPC\tTID\tLECTURES\tDERNIÈRE" + Environment.NewLine + Epc + "\t3000\t" + Tid + "\t1\t", Clipboard.GetText());
+
+                Run(form, "ToggleContinuous");
+                Pump(() => (int)row.Cells["Reads"].Value >= 3);
+                Run(form, "ToggleContinuous");
+                Assert.True((int)row.Cells["Reads"].Value >= 3);
+
+                Run(form, "ClearHistory");
+                Assert.Equal(0, grid.Rows.Count);
+                Run(form, "Disconnect");
+                Assert.Equal("●  DÉCONNECTÉ", Field<Label>(form, "_statusBadge").Text);
+            }
+        }
+
+        [Fact]
+        public void MainWindowAllowsOnlyValidEpcsAndPasswords()
+        {
+            using (var form = new MainForm(false))
+            {
+                form.Show();
+                Field<ComboBox>(form, "_ports").Items.Add(_port);
+                Field<ComboBox>(form, "_ports").SelectedIndex = 0;
+                Run(form, "ConnectAsync");
+                var newEpc = Field<TextBox>(form, "_newEpc");
+                var hint = Field<Label>(form, "_catalogHint");
+                var write = Field<Button>(form, "_writeButton");
+
+                newEpc.Text = "42";
+                Assert.True(write.Enabled);
+                Assert.Equal("Généré pour le n° 42 • EPC " + ChronelecEpcCodec.Generate(42, 0) + " • PC 3000", hint.Text);
+                Field<TextBox>(form, "_password").Text = "1234";
+                Assert.False(write.Enabled);
+                Field<TextBox>(form, "_password").Text = "0000ABCD";
+                newEpc.Text = ChronelecEpcCodec.Generate(7, 1);
+                Assert.True(write.Enabled);
+                Assert.Equal("EPC CHRONELEC généré • numéro décodé : 7 • PC 3000", hint.Text);
+
+                newEpc.Text = "16384";
+                Assert.False(write.Enabled);
+                Assert.Equal("Le numéro CHRONELEC doit être compris entre 1 et 16383.", hint.Text);
+                newEpc.Text = Epc;
+                Assert.False(write.Enabled);
+                Assert.Equal("EPC refusé : il n’est ni confirmé dans le catalogue, ni valide selon le codec CHRONELEC intégré.", hint.Text);
+                newEpc.Text = "E200 17";
+                Assert.Equal("L’EPC CHRONELEC doit contenir exactement 24 caractères hexadécimaux.", hint.Text);
+            }
+        }
+
+        private static T Field<T>(MainForm form, string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        /// <summary>
+        /// Calls one of the window's private handlers and pumps its messages until the task it
+        /// returns, if any, is done: the awaits inside post their continuations to the window.
+        /// </summary>
+        private static void Run(MainForm form, string method, params object[] args)
+        {
+            var task = typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args) as Task;
+            Pump(() => task == null || task.IsCompleted);
+            if (task != null) task.GetAwaiter().GetResult();
+        }
+
+        private static void Pump(Func<bool> done)
+        {
+            for (int wait = 0; wait < 1000 && !done(); wait++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
         }
 
         public void Dispose()
