@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -109,68 +111,105 @@ namespace Peldevik.RfidProgrammer.Tests
         [Fact]
         public void MainWindowConnectsReadsCopiesAndClears()
         {
-            using (var form = new MainForm(false))
+            OnWindowThread(() =>
             {
-                form.Show();
-                var ports = Field<ComboBox>(form, "_ports");
-                ports.Items.Add(_port);
-                ports.SelectedItem = _port;
-                Run(form, "ConnectAsync");
+                using (var form = new MainForm(false))
+                {
+                    form.Show();
+                    var ports = Field<ComboBox>(form, "_ports");
+                    ports.Items.Add(_port);
+                    ports.SelectedItem = _port;
+                    Run(form, "ConnectAsync");
 
-                Assert.Equal(_port + " • Firmware 2.5 • Puissance 30 dBm • Adresse 0x01", Field<Label>(form, "_readerInfo").Text);
-                Assert.Equal("●  CONNECTÉ", Field<Label>(form, "_statusBadge").Text);
-                // The scan that follows the connection has listed the tag.
-                var grid = Field<DataGridView>(form, "_grid");
-                DataGridViewRow row = Assert.Single(grid.Rows.Cast<DataGridViewRow>());
-                Assert.Equal(new object[] { Epc, "3000", Tid, 1 }, new[] { row.Cells["EPC"].Value, row.Cells["PC"].Value, row.Cells["TID"].Value, row.Cells["Reads"].Value });
-                Assert.Equal(Epc, Field<TextBox>(form, "_currentEpc").Text);
+                    Assert.Equal(_port + " • Firmware 2.5 • Puissance 30 dBm • Adresse 0x01", Field<Label>(form, "_readerInfo").Text);
+                    Assert.Equal("●  CONNECTÉ", Field<Label>(form, "_statusBadge").Text);
+                    // The scan that follows the connection has listed the tag.
+                    var grid = Field<DataGridView>(form, "_grid");
+                    DataGridViewRow row = Assert.Single(grid.Rows.Cast<DataGridViewRow>());
+                    Assert.Equal(new object[] { Epc, "3000", Tid, 1 }, new[] { row.Cells["EPC"].Value, row.Cells["PC"].Value, row.Cells["TID"].Value, row.Cells["Reads"].Value });
+                    Assert.Equal(Epc, Field<TextBox>(form, "_currentEpc").Text);
 
-                Run(form, "CopyGrid", true);
-                Assert.StartsWith("EPC\tPC\tTID\tLECTURES\tDERNIÈRE" + Environment.NewLine + Epc + "\t3000\t" + Tid + "\t1\t", Clipboard.GetText());
+                    Run(form, "CopyGrid", true);
+                    Assert.StartsWith("EPC\tPC\tTID\tLECTURES\tDERNIÈRE" + Environment.NewLine + Epc + "\t3000\t" + Tid + "\t1\t", Clipboard.GetText());
 
-                Run(form, "ToggleContinuous");
-                Pump(() => (int)row.Cells["Reads"].Value >= 3);
-                Run(form, "ToggleContinuous");
-                Assert.True((int)row.Cells["Reads"].Value >= 3);
+                    Run(form, "ToggleContinuous");
+                    Pump(() => (int)row.Cells["Reads"].Value >= 3);
+                    Run(form, "ToggleContinuous");
+                    Assert.True((int)row.Cells["Reads"].Value >= 3);
 
-                Run(form, "ClearHistory");
-                Assert.Equal(0, grid.Rows.Count);
-                Run(form, "Disconnect");
-                Assert.Equal("●  DÉCONNECTÉ", Field<Label>(form, "_statusBadge").Text);
-            }
+                    Run(form, "ClearHistory");
+                    Assert.Equal(0, grid.Rows.Count);
+                    Run(form, "Disconnect");
+                    Assert.Equal("●  DÉCONNECTÉ", Field<Label>(form, "_statusBadge").Text);
+                }
+        
+            });
         }
 
         [Fact]
         public void MainWindowAllowsOnlyValidEpcsAndPasswords()
         {
-            using (var form = new MainForm(false))
+            OnWindowThread(() =>
             {
-                form.Show();
-                Field<ComboBox>(form, "_ports").Items.Add(_port);
-                Field<ComboBox>(form, "_ports").SelectedIndex = 0;
-                Run(form, "ConnectAsync");
-                var newEpc = Field<TextBox>(form, "_newEpc");
-                var hint = Field<Label>(form, "_catalogHint");
-                var write = Field<Button>(form, "_writeButton");
+                using (var form = new MainForm(false))
+                {
+                    form.Show();
+                    Field<ComboBox>(form, "_ports").Items.Add(_port);
+                    Field<ComboBox>(form, "_ports").SelectedItem = _port;
+                    Run(form, "ConnectAsync");
+                    var newEpc = Field<TextBox>(form, "_newEpc");
+                    var hint = Field<Label>(form, "_catalogHint");
+                    var write = Field<Button>(form, "_writeButton");
 
-                newEpc.Text = "42";
-                Assert.True(write.Enabled);
-                Assert.Equal("Généré pour le n° 42 • EPC " + ChronelecEpcCodec.Generate(42, 0) + " • PC 3000", hint.Text);
-                Field<TextBox>(form, "_password").Text = "1234";
-                Assert.False(write.Enabled);
-                Field<TextBox>(form, "_password").Text = "0000ABCD";
-                newEpc.Text = ChronelecEpcCodec.Generate(7, 1);
-                Assert.True(write.Enabled);
-                Assert.Equal("EPC CHRONELEC généré • numéro décodé : 7 • PC 3000", hint.Text);
+                    newEpc.Text = "42";
+                    Assert.True(write.Enabled);
+                    Assert.Equal("Généré pour le n° 42 • EPC " + ChronelecEpcCodec.Generate(42, 0) + " • PC 3000", hint.Text);
+                    Field<TextBox>(form, "_password").Text = "1234";
+                    Assert.False(write.Enabled);
+                    Field<TextBox>(form, "_password").Text = "0000ABCD";
+                    newEpc.Text = ChronelecEpcCodec.Generate(7, 1);
+                    Assert.True(write.Enabled);
+                    Assert.Equal("EPC CHRONELEC généré • numéro décodé : 7 • PC 3000", hint.Text);
 
-                newEpc.Text = "16384";
-                Assert.False(write.Enabled);
-                Assert.Equal("Le numéro CHRONELEC doit être compris entre 1 et 16383.", hint.Text);
-                newEpc.Text = Epc;
-                Assert.False(write.Enabled);
-                Assert.Equal("EPC refusé : il n’est ni confirmé dans le catalogue, ni valide selon le codec CHRONELEC intégré.", hint.Text);
-                newEpc.Text = "E200 17";
-                Assert.Equal("L’EPC CHRONELEC doit contenir exactement 24 caractères hexadécimaux.", hint.Text);
+                    newEpc.Text = "16384";
+                    Assert.False(write.Enabled);
+                    Assert.Equal("Le numéro CHRONELEC doit être compris entre 1 et 16383.", hint.Text);
+                    newEpc.Text = Epc;
+                    Assert.False(write.Enabled);
+                    Assert.Equal("EPC refusé : il n’est ni confirmé dans le catalogue, ni valide selon le codec CHRONELEC intégré.", hint.Text);
+                    newEpc.Text = "E200 17";
+                    Assert.Equal("L’EPC CHRONELEC doit contenir exactement 24 caractères hexadécimaux.", hint.Text);
+                }
+        
+            });
+        }
+
+        /// <summary>
+        /// Runs the window on a thread of its own whose awaits come back to it, as in the program;
+        /// Pump carries them out there.
+        /// </summary>
+        private static void OnWindowThread(Action body)
+        {
+            Exception failure = null;
+            var thread = new Thread(() =>
+            {
+                WindowsFormsSynchronizationContext.AutoInstall = false;
+                SynchronizationContext.SetSynchronizationContext(new QueueContext());
+                try { body(); }
+                catch (Exception error) { failure = error; }
+            });
+            thread.Start();
+            thread.Join();
+            if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        private sealed class QueueContext : SynchronizationContext
+        {
+            public readonly ConcurrentQueue<Action> Posted = new ConcurrentQueue<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                Posted.Enqueue(() => callback(state));
             }
         }
 
@@ -187,13 +226,18 @@ namespace Peldevik.RfidProgrammer.Tests
         {
             var task = typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args) as Task;
             Pump(() => task == null || task.IsCompleted);
-            if (task != null) task.GetAwaiter().GetResult();
+            if (task == null) return;
+            Assert.True(task.IsCompleted, method + " did not end.");
+            task.GetAwaiter().GetResult();
         }
 
         private static void Pump(Func<bool> done)
         {
+            var context = (QueueContext)SynchronizationContext.Current;
             for (int wait = 0; wait < 1000 && !done(); wait++)
             {
+                Action posted;
+                while (context.Posted.TryDequeue(out posted)) posted();
                 Application.DoEvents();
                 Thread.Sleep(10);
             }

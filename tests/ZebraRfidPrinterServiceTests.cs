@@ -55,6 +55,22 @@ namespace Peldevik.RfidProgrammer.Tests
         }
 
         [Fact]
+        public async Task ChosenLogoIsPrintedInPlaceOfTheDefault()
+        {
+            string logo = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
+            using (var bitmap = new System.Drawing.Bitmap(200, 60)) bitmap.Save(logo, System.Drawing.Imaging.ImageFormat.Png);
+            using (var printer = new StandIn())
+            {
+                var request = Request();
+                request.CustomLogoPath = logo;
+                await printer.Service.EncodeVerifyAndPrintAsync(request, CancellationToken.None);
+                // Fitted to the same area as the 330 × 50 default (360 × 53), with its own proportions.
+                Assert.Contains(" GRAPHIC=288x86 ", printer.NextLine());
+            }
+            File.Delete(logo);
+        }
+
+        [Fact]
         public async Task VoidLabelFailsWithItsRfidStatus()
         {
             using (var printer = new StandIn("1"))
