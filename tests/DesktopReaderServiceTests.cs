@@ -193,9 +193,12 @@ namespace Peldevik.RfidProgrammer.Tests
             Exception failure = null;
             var thread = new Thread(() =>
             {
-                WindowsFormsSynchronizationContext.AutoInstall = false;
-                SynchronizationContext.SetSynchronizationContext(new QueueContext());
-                try { body(); }
+                try
+                {
+                    WindowsFormsSynchronizationContext.AutoInstall = false;
+                    SynchronizationContext.SetSynchronizationContext(new QueueContext());
+                    body();
+                }
                 catch (Exception error) { failure = error; }
             });
             thread.Start();
