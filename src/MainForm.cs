@@ -232,6 +232,8 @@ namespace Peldevik.RfidProgrammer
             _connectButton.Location = new Point(258, 43);
             _connectButton.Click += async (_, __) =>
             {
+                // A scan or write still running keeps the reader open.
+                if (_busy) return;
                 if (_reader.IsConnected) Disconnect(); else await ConnectAsync();
             };
             card.Controls.Add(_connectButton);

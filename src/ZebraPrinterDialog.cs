@@ -781,7 +781,7 @@ _connectionState.AutoSize = false;
         {
             // Returns false when another operation is running or the test fails. With announce
             // false, a failure is shown only in the status label.
-            if (_busy) return false;
+            if (_busy || _rollCancellation != null) return false;
             SetBusy(true);
             _connectionState.Text = L("Connexion…", "Connecting…", "Verbindung…"); _connectionState.ForeColor = UiTheme.Muted;
             try
@@ -805,7 +805,7 @@ _connectionState.AutoSize = false;
 
         private async Task CalibrateRfidAsync()
         {
-            if (_busy) return;
+            if (_busy || _rollCancellation != null) return;
             // The default button is No, so pressing Enter does not move the media.
             if (MessageBox.Show(this, L("La calibration fait avancer le support RFID. Vérifiez que la tête est fermée et qu'une longueur de papier dorsal libre dépasse devant l'imprimante. Continuer ?", "Calibration advances the RFID media. Make sure the printhead is closed and a length of bare liner extends from the front of the printer. Continue?", "Die Kalibrierung bewegt das RFID-Medium. Stellen Sie sicher, dass der Druckkopf geschlossen ist und ein Stück leeres Trägerpapier vorne herausragt. Fortfahren?"), L("Calibrer RFID", "Calibrate RFID", "RFID kalibrieren"), MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
             SetBusy(true); _connectionState.Text = L("Calibration RFID en cours…", "RFID calibration in progress…", "RFID-Kalibrierung läuft…"); _connectionState.ForeColor = UiTheme.Gold;

@@ -132,6 +132,12 @@ namespace Peldevik.RfidProgrammer.Tests
                     Run(form, "CopyGrid", true);
                     Assert.StartsWith("EPC\tPC\tTID\tLECTURES\tDERNIÈRE" + Environment.NewLine + Epc + "\t3000\t" + Tid + "\t1\t", Clipboard.GetText());
 
+                    // "Déconnecter", clicked while a scan runs, leaves the reader connected.
+                    var scan = (Task)typeof(MainForm).GetMethod("ScanAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
+                    Field<Button>(form, "_connectButton").PerformClick();
+                    Pump(() => scan.IsCompleted);
+                    Assert.Equal("●  CONNECTÉ", Field<Label>(form, "_statusBadge").Text);
+
                     Run(form, "ToggleContinuous");
                     Pump(() => (int)row.Cells["Reads"].Value >= 3);
                     Run(form, "ToggleContinuous");

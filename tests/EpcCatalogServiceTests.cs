@@ -25,7 +25,7 @@ namespace Peldevik.RfidProgrammer.Tests
             Workbook.Write(_service.CatalogPath, "catalogue",
                 new[] { "Catalogue EPC" },
                 new string[0],
-                new[] { "Numéro", "EPC", "Statut", "Source", "Recommandé ?", "Actif", "Notes" },
+                new[] { "Numéro", "EPC", "Statut", "Source", "Recommandé ?", "Actif", "Notes", "", "" },
                 new[] { "7", "3034-257b f719 4e40 0000 0001", "Clone valide", "", "", "", "copie" },
                 new[] { "7", B, "Clone validé", "", "", "" },
                 new[] { "7", C, "Clone valide", "", "oui", "" },

@@ -2,6 +2,8 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Peldevik.RfidProgrammer.Services;
 using Xunit;
@@ -44,6 +46,23 @@ namespace Peldevik.RfidProgrammer.Tests
             {
                 Assert.Equal("1/1/0 1/2/1 2/1/0 2/2/1 3/1/0 3/2/1", Jobs(dialog, 0, 0));
                 Assert.Equal("1/1/0 2/1/0 3/1/0 1/2/0 2/2/0 3/2/0", Jobs(dialog, 1, 1));
+            }
+        }
+
+        [Fact]
+        public void NoConnectionTestWhileARollInspectionRuns()
+        {
+            using (var dialog = new ZebraPrinterDialog(string.Empty, string.Empty))
+            {
+                Field<TextBox>(dialog, "_host").Text = "127.0.0.1";
+                string state = Field<Label>(dialog, "_connectionState").Text;
+                // What StartRollInspectionAsync holds while the labels advance.
+                typeof(ZebraPrinterDialog).GetField("_rollCancellation", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(dialog, new CancellationTokenSource());
+
+                var test = (Task<bool>)typeof(ZebraPrinterDialog).GetMethod("TestConnectionAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { false });
+
+                Assert.Equal(state, Field<Label>(dialog, "_connectionState").Text);
+                Assert.False(test.Result);
             }
         }
 

@@ -127,9 +127,9 @@ namespace Peldevik.RfidProgrammer.Services
                 throw new InvalidDataException(UiText.T("La ligne d’en-tête Numéro / EPC est introuvable dans l’onglet Catalogue."));
             }
 
-            // Normalized header texts must be unique within the row, because ToDictionary throws
-            // ArgumentException on a repeated key.
-            var headers = headerRow.ToDictionary(pair => NormalizeHeader(pair.Value), pair => pair.Key, StringComparer.OrdinalIgnoreCase);
+            // A header text repeated in the row, such as two blank formatted cells, maps to its
+            // leftmost column.
+            var headers = headerRow.GroupBy(pair => NormalizeHeader(pair.Value), StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.Min(pair => pair.Key), StringComparer.OrdinalIgnoreCase);
             int numberColumn = RequiredColumn(headers, "NUMERO");
             int epcColumn = RequiredColumn(headers, "EPC");
             int statusColumn = OptionalColumn(headers, "STATUT");
