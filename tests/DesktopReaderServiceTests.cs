@@ -133,7 +133,7 @@ namespace Peldevik.RfidProgrammer.Tests
                     Assert.StartsWith("EPC\tPC\tTID\tLECTURES\tDERNIÈRE" + Environment.NewLine + Epc + "\t3000\t" + Tid + "\t1\t", Clipboard.GetText());
 
                     // "Déconnecter", clicked while a scan runs, leaves the reader connected.
-                    var scan = (Task)typeof(MainForm).GetMethod("ScanAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { false });
+                    Task scan = Start(form, "ScanAsync", false);
                     Field<Button>(form, "_connectButton").PerformClick();
                     Pump(() => scan.IsCompleted);
                     Assert.Equal("●  CONNECTÉ", Field<Label>(form, "_statusBadge").Text);
@@ -233,11 +233,17 @@ namespace Peldevik.RfidProgrammer.Tests
         /// </summary>
         private static void Run(MainForm form, string method, params object[] args)
         {
-            var task = typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args) as Task;
+            Task task = Start(form, method, args);
             Pump(() => task == null || task.IsCompleted);
             if (task == null) return;
             Assert.True(task.IsCompleted, method + " did not end.");
             task.GetAwaiter().GetResult();
+        }
+
+        /// <summary>Calls one of the window's private handlers; null when it returns no task.</summary>
+        private static Task Start(MainForm form, string method, params object[] args)
+        {
+            return typeof(MainForm).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args) as Task;
         }
 
         private static void Pump(Func<bool> done)
