@@ -135,15 +135,15 @@ namespace Peldevik.RfidProgrammer
             UpdateLogoState();
             _epc.Text = NormalizeHex(initialEpc);
             _number.Text = initialNumber ?? string.Empty;
-            int toriInitialNumber;
+            int parsedInitialNumber;
             // An initial number that is not an integer or lies outside 1–16383 leaves the selector
             // at its default of 1. Setting the value fires ValueChanged, but SelectedIndex is
             // still -1 here, so nothing is regenerated yet.
-            if (int.TryParse(initialNumber, NumberStyles.Integer, CultureInfo.InvariantCulture, out toriInitialNumber)
-                && toriInitialNumber >= (int)_singleCatalogNumber.Minimum
-                && toriInitialNumber <= (int)_singleCatalogNumber.Maximum)
+            if (int.TryParse(initialNumber, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedInitialNumber)
+                && parsedInitialNumber >= (int)_singleCatalogNumber.Minimum
+                && parsedInitialNumber <= (int)_singleCatalogNumber.Maximum)
             {
-                _singleCatalogNumber.Value = toriInitialNumber;
+                _singleCatalogNumber.Value = parsedInitialNumber;
             }
             // Setting the index fires SelectedIndexChanged. Without an initial EPC the dialog
             // opens in generated mode, and the EPC and number assigned above are replaced by the
@@ -872,7 +872,7 @@ _connectionState.AutoSize = false;
             // An EPC passes if it matches a validated catalog entry or if the built-in codec can
             // decode it. With no match, or with an unvalidated match, it is accepted only on a
             // successful decode.
-            if (catalogEntry == null || !EpcCatalogService.IsChronolecValidated(catalogEntry))
+            if (catalogEntry == null || !EpcCatalogService.IsChronelecValidated(catalogEntry))
             {
                 if (!canDecode)
                 {

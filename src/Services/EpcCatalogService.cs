@@ -172,8 +172,8 @@ namespace Peldevik.RfidProgrammer.Services
                     Notes = Get(row, notesColumn)
                 };
                 // Inactive rows were already skipped, so Active is always true here. Only entries
-                // passing IsChronolecValidated are kept.
-                if (IsChronolecValidated(entry)) entries.Add(entry);
+                // passing IsChronelecValidated are kept.
+                if (IsChronelecValidated(entry)) entries.Add(entry);
             }
             // An empty result throws instead of returning an empty list.
             if (entries.Count == 0)
@@ -195,7 +195,7 @@ namespace Peldevik.RfidProgrammer.Services
         /// physique" in Source. Any other status, including blank, is rejected. Accented and
         /// unaccented spellings are both matched, ignoring case.
         /// </summary>
-        public static bool IsChronolecValidated(EpcCatalogEntry entry)
+        public static bool IsChronelecValidated(EpcCatalogEntry entry)
         {
             if (entry == null || !entry.Active || string.IsNullOrWhiteSpace(entry.Epc)) return false;
             if (string.Equals(entry.Status, "Clone valide", StringComparison.OrdinalIgnoreCase)
