@@ -140,8 +140,8 @@ namespace Peldevik.RfidProgrammer
             // at its default of 1. Setting the value fires ValueChanged, but SelectedIndex is
             // still -1 here, so nothing is regenerated yet.
             if (int.TryParse(initialNumber, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedInitialNumber)
-                && parsedInitialNumber >= (int)_singleCatalogNumber.Minimum
-                && parsedInitialNumber <= (int)_singleCatalogNumber.Maximum)
+                && parsedInitialNumber >= _singleCatalogNumber.Minimum
+                && parsedInitialNumber <= _singleCatalogNumber.Maximum)
             {
                 _singleCatalogNumber.Value = parsedInitialNumber;
             }
@@ -197,7 +197,7 @@ namespace Peldevik.RfidProgrammer
             header.Controls.Add(_calibrateButton);
 
             _connectionState.Text = L("Non testé", "Not tested", "Nicht getestet");
-_connectionState.AutoSize = false;
+            _connectionState.AutoSize = false;
             _connectionState.Location = new Point(750, 54);
             _connectionState.Size = new Size(375, 38);
             _connectionState.ForeColor = UiTheme.Muted;
@@ -637,7 +637,6 @@ _connectionState.AutoSize = false;
                     for (int number = first; number <= last; number++)
                         addJob(number, copy);
             }
-            repeatedEpcs = 0;
         }
 
         private void AddBatchGridRow(BatchProductionEntry entry)
