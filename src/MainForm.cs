@@ -1103,9 +1103,9 @@ namespace Peldevik.RfidProgrammer
                 // for int, such as "99999999999", fails the parse and gets the same range message
                 // as 0 or 16384.
                 if (!int.TryParse(raw, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out number)
-                    || number < 1 || number > 16383)
+                    || number < ChronelecEpcCodec.MinNumber || number > ChronelecEpcCodec.MaxNumber)
                 {
-                    error = UiText.F("Le numéro CHRONELEC doit être compris entre {0} et {1}.", 1, 16383);
+                    error = UiText.F("Le numéro CHRONELEC doit être compris entre {0} et {1}.", ChronelecEpcCodec.MinNumber, ChronelecEpcCodec.MaxNumber);
                     return false;
                 }
                 epc = ChronelecEpcCodec.Generate(number, 0);

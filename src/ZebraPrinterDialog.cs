@@ -297,7 +297,7 @@ namespace Peldevik.RfidProgrammer
             inner.Controls.Add(numberLabel);
             // The 1–16383 range matches the batch range fields, and _singleCatalogNumber.Minimum
             // and Maximum are reused by the constructor's initial-number check.
-            StyleNumber(_singleCatalogNumber, 1, 16383, 1, 144);
+            StyleNumber(_singleCatalogNumber, ChronelecEpcCodec.MinNumber, ChronelecEpcCodec.MaxNumber, 1, 144);
             _singleCatalogNumber.Location = new Point(258, 101);
             _singleCatalogNumber.ValueChanged += delegate
             {
@@ -385,8 +385,8 @@ namespace Peldevik.RfidProgrammer
             };
             inner.Controls.Add(warning);
 
-            AddBatchNumberField(inner, L("Du numéro", "From number", "Von Nummer"), _batchFrom, 18, 66, 1, 16383, 1);
-            AddBatchNumberField(inner, L("Au numéro", "To number", "Bis Nummer"), _batchTo, 142, 66, 99, 16383, 1);
+            AddBatchNumberField(inner, L("Du numéro", "From number", "Von Nummer"), _batchFrom, 18, 66, 1, ChronelecEpcCodec.MaxNumber, ChronelecEpcCodec.MinNumber);
+            AddBatchNumberField(inner, L("Au numéro", "To number", "Bis Nummer"), _batchTo, 142, 66, 99, ChronelecEpcCodec.MaxNumber, ChronelecEpcCodec.MinNumber);
             AddBatchNumberField(inner, L("Exemplaires / numéro", "Copies / number", "Exemplare / Nummer"), _batchCopies, 266, 66, 2, 99, 1);
 
             var orderLabel = Caption(L("Ordre de production", "Production order", "Produktionsreihenfolge"));
